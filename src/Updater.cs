@@ -185,7 +185,7 @@ internal static class Updater
             {
                 // The hash has to cover the whole file, so the bytes already on disk from an
                 // earlier attempt are fed in before the new ones are appended.
-                await using var seed = File.OpenRead(tmp);
+                using var seed = File.OpenRead(tmp);
                 int n;
                 while ((n = await seed.ReadAsync(buf)) > 0) hash.AppendData(buf, 0, n);
             }
@@ -209,8 +209,8 @@ internal static class Updater
                     hash.GetHashAndReset();
                 }
 
-                await using (var input = await resp.Content.ReadAsStreamAsync())
-                await using (var output = new FileStream(tmp, start > 0 ? FileMode.Append : FileMode.Create))
+                using (var input = await resp.Content.ReadAsStreamAsync())
+                using (var output = new FileStream(tmp, start > 0 ? FileMode.Append : FileMode.Create))
                 {
                     long got = start;
                     using var ct = new CancellationTokenSource(TimeSpan.FromSeconds(60));
