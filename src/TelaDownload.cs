@@ -88,7 +88,7 @@ internal sealed class TelaDownload : Control
         using var bf = new Font("Segoe UI", 11f);
         using var ty = new SolidBrush(Texto);
         using var fr = new SolidBrush(Color.FromArgb(190, Texto));
-        var c = new System.Drawing.StringFormat { Alignment = System.Drawing.StringAlignment.Center };
+        using var c = new System.Drawing.StringFormat { Alignment = System.Drawing.StringAlignment.Center };
         if (_titulo.Length > 0) g.DrawString(_titulo, tf, ty, new RectangleF(0, artBottom - 6, w, 30), c);
 
         var barRect = new Rectangle((w - barW) / 2, artBottom + 30, barW, barH);

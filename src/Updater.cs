@@ -195,7 +195,9 @@ internal static class Updater
                 using var req = new HttpRequestMessage(HttpMethod.Get, url);
                 if (start > 0) req.Headers.Range = new RangeHeaderValue(start, null);
 
-                using var resp = await Http.SendAsync(req, HttpCompletionOption.ResponseHeadersRead);
+                // Like the manifest, the response headers get 30 s; a stalled server ends this attempt.
+                using var cabecalho = new CancellationTokenSource(TimeSpan.FromSeconds(30));
+                using var resp = await Http.SendAsync(req, HttpCompletionOption.ResponseHeadersRead, cabecalho.Token);
                 resp.EnsureSuccessStatusCode();
 
                 // Um servidor que ignore o Range devolve 200 e o arquivo

@@ -15,6 +15,7 @@ internal sealed class Servidor : IDisposable
     public readonly List<string> Pedidos = new();
     public string? Manifest;
     public bool IgnoraRange;
+    public int SemResposta; // quantos pedidos de .pak ficam sem resposta, como um servidor parado
     public string Url { get; } = $"http://127.0.0.1:{PortaLivre()}/";
 
     public Servidor()
@@ -56,6 +57,7 @@ internal sealed class Servidor : IDisposable
             var caminho = ctx.Request.Url.AbsolutePath;
             var range = ctx.Request.Headers["Range"];
             lock (Pedidos) Pedidos.Add(caminho + (range is null ? "" : " " + range));
+            if (caminho.EndsWith(".pak") && SemResposta > 0) { SemResposta--; continue; }
 
             byte[] corpo;
             if (caminho == "/manifest.json")

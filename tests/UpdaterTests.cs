@@ -106,6 +106,18 @@ public sealed class UpdaterTests : IDisposable
         Assert.Equal([Pak("local")], Directory.GetFiles(_raiz, "*", SearchOption.AllDirectories));
     }
 
+    [Fact(Timeout = 60_000)]
+    public async Task TentaDeNovoQuandoOServidorNaoResponde()
+    {
+        _srv.Paks["a"] = Bytes(1_000, 7);
+        _srv.SemResposta = 1;
+
+        Assert.Null(await Rodar());
+
+        Assert.Equal(_srv.Paks["a"], File.ReadAllBytes(Pak("a")));
+        Assert.Equal(2, _srv.Pedidos.Count(p => p == "/a.pak"));
+    }
+
     [Fact]
     public async Task PakCorrompidoNaoFicaNaPasta()
     {
