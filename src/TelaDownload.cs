@@ -84,12 +84,12 @@ internal sealed class TelaDownload : Control
                 g.DrawImage(art, (w - artSize) / 2, Math.Max(10, artBottom - 20 - artSize), artSize, artSize * art.Height / art.Width);
         }
 
-        using var tf = new Font("Segoe UI Semibold", 15f);
-        using var bf = new Font("Segoe UI", 11f);
-        using var ty = new SolidBrush(Texto);
-        using var fr = new SolidBrush(Color.FromArgb(190, Texto));
-        using var c = new System.Drawing.StringFormat { Alignment = System.Drawing.StringAlignment.Center };
-        if (_titulo.Length > 0) g.DrawString(_titulo, tf, ty, new RectangleF(0, artBottom - 6, w, 30), c);
+        using var titleFont = new Font("Segoe UI Semibold", 15f);
+        using var bodyFont = new Font("Segoe UI", 11f);
+        using var textBrush = new SolidBrush(Texto);
+        using var dimBrush = new SolidBrush(Color.FromArgb(190, Texto));
+        using var centered = new System.Drawing.StringFormat { Alignment = System.Drawing.StringAlignment.Center };
+        if (_titulo.Length > 0) g.DrawString(_titulo, titleFont, textBrush, new RectangleF(0, artBottom - 6, w, 30), centered);
 
         var barRect = new Rectangle((w - barW) / 2, artBottom + 30, barW, barH);
         if (_frac >= 0)
@@ -111,9 +111,9 @@ internal sealed class TelaDownload : Control
         }
 
         int textTop = _frac >= 0 ? barRect.Bottom + 10 : artBottom + 30;
-        g.DrawString(_linha, bf, ty, new RectangleF(20, textTop, w - 40, 60), c);
+        g.DrawString(_linha, bodyFont, textBrush, new RectangleF(20, textTop, w - 40, 60), centered);
         if (_detalhe.Length > 0)
-            g.DrawString(_detalhe, bf, fr, new RectangleF(0, textTop + 26, w, 26), c);
+            g.DrawString(_detalhe, bodyFont, dimBrush, new RectangleF(0, textTop + 26, w, 26), centered);
         // The button is positioned during painting, so its place follows the text layout. OnResize
         // repaints to keep it centred.
         _retry.Location = new Point((w - _retry.Width) / 2, textTop + 60);
